@@ -14,7 +14,7 @@ namespace DataBaseBakupServer
     public class Service1 : ServiceBase
     {
         private System.ComponentModel.IContainer components = null;
-        private System.Windows.Forms.Timer timer1;
+        private System.Timers.Timer timer1;
 
         //配置文件参数
         private string Path{get;set;}
@@ -37,13 +37,13 @@ namespace DataBaseBakupServer
         private void InitializeComponent()
         {
             this.components = new System.ComponentModel.Container();
-            this.timer1 = new System.Windows.Forms.Timer(this.components);
+            this.timer1 = new System.Timers.Timer();
             // 
             // timer1
             // 
             this.timer1.Enabled = true;
             this.timer1.Interval = 10000;
-            this.timer1.Tick += new System.EventHandler(this.timer1_Tick);
+            this.timer1.Elapsed += new System.Timers.ElapsedEventHandler(this.timer1_Tick);
             // 
             // Service1
             // 
@@ -211,7 +211,7 @@ namespace DataBaseBakupServer
             try
             {
                 DataSet ds = new DataSet();
-                ds.ReadXml(Path + @"\Config.xml");
+                ds.ReadXml(Path + "Config.xml");
                 DataRow dr = ds.Tables[0].Rows[0];
                 dr.BeginEdit();
                 dr["Time"] = DateTime.Now.ToString("yyyy-MM-dd");
@@ -231,18 +231,16 @@ namespace DataBaseBakupServer
         /// <param name="s"></param>
         private void WriteLog(string s)
         {
-            // OpenOrCreate keeps existing content; the whole log is read and written back with the
-            // new line appended.
+            // OpenOrCreate keeps existing content; the new line is appended after it.
             FileStream fs = new FileStream(Path+"log.txt", FileMode.OpenOrCreate);
             StreamReader sr = new StreamReader(fs);
             StreamWriter sw = new StreamWriter(fs);
             try
             {
-                // After ReadToEnd the stream position is at the end, so the write lands after the
-                // old text plus the new line.
-                string temp = sr.ReadToEnd();
-                temp += "\r\n" + s;
-                sw.Write(temp);
+                // After ReadToEnd the stream position is at the end, so only the new line is
+                // written there.
+                sr.ReadToEnd();
+                sw.Write("\r\n" + s);
             }
             catch
             {
