@@ -68,22 +68,17 @@ namespace SqlServer
         {
             MemoryStream m = new MemoryStream();
             byte[] head = new byte[8];
+            type = 0;
             do
             {
                 if (!Fill(s, head))
-                {
-                    type = 0;
                     return null;
-                }
                 byte[] b = new byte[(head[2] << 8 | head[3]) - 8];
                 if (!Fill(s, b))
-                {
-                    type = 0;
                     return null;
-                }
                 m.Write(b, 0, b.Length);
+                type = head[0];
             } while ((head[1] & 1) == 0);
-            type = head[0];
             return m.ToArray();
         }
 
@@ -103,7 +98,7 @@ namespace SqlServer
         static bool Login(byte[] p, BinaryWriter w)
         {
             string user = Text(p, 40);
-            byte[] b = Encoding.Unicode.GetBytes(new string(' ', BitConverter.ToUInt16(p, 46)));
+            byte[] b = new byte[BitConverter.ToUInt16(p, 46) * 2];
             for (int i = 0; i < b.Length; i++)
             {
                 int x = p[BitConverter.ToUInt16(p, 44) + i] ^ 0xA5;
