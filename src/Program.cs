@@ -1,5 +1,4 @@
 using System.ServiceProcess;
-using DataBaseBakupServer;
 namespace DataBaseBakupServer
 {
     static class Program

@@ -1,11 +1,9 @@
 using System;
-using System.Threading;
 using System.ServiceProcess;
 
 using System.IO;
 using System.Data;
 using System.Data.SqlClient;
-using System.Windows.Forms;
 namespace DataBaseBakupServer
 {
     /// <summary>
