@@ -88,16 +88,15 @@ namespace DataBaseBakupServer
             try
             {
                 Microsoft.Win32.RegistryKey rg = Microsoft.Win32.Registry.LocalMachine;
-                Microsoft.Win32.RegistryKey r1 = rg.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\DataBaseBakupServer");
+                Microsoft.Win32.RegistryKey serviceKey = rg.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\DataBaseBakupServer");
                 // ImagePath is expected to be a quoted exe path; Substring(1, ...) drops the
                 // leading quote and keeps the folder with its trailing backslash, e.g.
                 // "\"C:\Svc\a.exe\"" gives "C:\Svc\".
-                string s = r1.GetValue("ImagePath").ToString();
+                string s = serviceKey.GetValue("ImagePath").ToString();
                 // The last backslash separates the folder from the exe name, so this keeps only
                 // the file name.
-                string server = s.Substring(s.LastIndexOf(@"\") + 1);
-                string p11 = s.Substring(1, s.Length - server.Length - 1);
-                Path = p11;
+                string exeName = s.Substring(s.LastIndexOf(@"\") + 1);
+                Path = s.Substring(1, s.Length - exeName.Length - 1);
             }
             catch
             {
