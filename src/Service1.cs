@@ -147,8 +147,8 @@ namespace DataBaseBakupServer
         /// <returns></returns>
         private bool Bakup()
         {
-            // Minute-level timestamp names each file, e.g. 202x-01-05 14:30 gives
-            // "2xxx01051430.bak" under Bak\.
+            // Minute-level timestamp names each file, e.g. 2024-01-05 14:30 gives
+            // "202401051430.bak" under Bak\.
             string time = DateTime.Now.ToString("yyyyMMddHHmm");
             string content = "BACKUP DATABASE @database TO DISK = @disk";
             SqlConnection conn = new SqlConnection(_constr);
